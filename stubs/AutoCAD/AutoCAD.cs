@@ -15,8 +15,7 @@ namespace Autodesk.AutoCAD.Runtime {
     [AttributeUsage(AttributeTargets.Method)]
     public class CommandMethodAttribute : Attribute {
         public string GlobalName { get; }
-        public CommandFlags Flags { get; }
-        public CommandMethodAttribute(string globalName, CommandFlags flags) { GlobalName = globalName; Flags = flags; }
+        public CommandMethodAttribute(string globalName, CommandFlags flags) { GlobalName = globalName; }
     }
 }
 
