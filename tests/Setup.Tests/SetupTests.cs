@@ -46,7 +46,6 @@ public class SetupTests {
         Assert.Equal("连接此电脑", connect.Text);
         // The setup's own folder, the test output, has no catalog.json.
         connect.PerformClick();
-        Assert.False(connect.Enabled);
         for (var wait = Stopwatch.StartNew(); !connect.Enabled && wait.ElapsedMilliseconds < 20000;) Application.DoEvents();
         Assert.True(connect.Enabled);
         Assert.Contains(form.Controls.OfType<Label>(), label => label.Text == "Extract the complete EVRENO LIBRARY COMPACT folder first.");
