@@ -20,17 +20,20 @@ namespace Rhino {
 
         /// <summary>
         /// Runs a loaded command by its English name (leading _ ! - stripped), or Rhino's own
-        /// -ShowToolbar "NAME", which succeeds only when an open toolbar file holds that toolbar.
+        /// -ShowToolbar "NAME", which shows that toolbar and succeeds only when an open toolbar file
+        /// holds it.
         /// </summary>
         public static bool RunScript(string script, bool echo) {
             var words = script.Trim().Split(new[] { ' ' }, 2);
-            var name = words[0].TrimStart('_', '!', '-');
-            if (name.Equals("ShowToolbar", StringComparison.OrdinalIgnoreCase)) {
-                var toolbar = words.Length > 1 ? words[1].Split('"').ElementAtOrDefault(1) : null;
-                return Enumerable.Range(0, ToolbarFiles.Count).Any(i => ToolbarFiles[i].Toolbars.Contains(toolbar));
+            var command = words[0].TrimStart('_', '!', '-');
+            if (command.Equals("ShowToolbar", StringComparison.OrdinalIgnoreCase)) {
+                var name = words.Length > 1 ? words[1].Split('"').ElementAtOrDefault(1) : null;
+                var toolbars = Enumerable.Range(0, ToolbarFiles.Count).Select(i => ToolbarFiles[i].GetGroup(name)).Where(g => g != null).ToList();
+                foreach (var toolbar in toolbars) toolbar.Visible = true;
+                return toolbars.Count > 0;
             }
-            if (!Commands.Command.Loaded.TryGetValue(name, out var command)) { WriteLine("Unknown command: " + name); return false; }
-            return command.Run(RhinoDoc.ActiveDoc) == Commands.Result.Success;
+            if (!Commands.Command.Loaded.TryGetValue(command, out var loaded)) { WriteLine("Unknown command: " + command); return false; }
+            return loaded.Run(RhinoDoc.ActiveDoc) == Commands.Result.Success;
         }
     }
 
@@ -115,13 +118,19 @@ namespace Rhino.UI {
     public class ToolbarFile {
         readonly ToolbarFileCollection owner;
         public string Path { get; }
-        internal List<string> Toolbars { get; }
+        readonly List<ToolbarGroup> toolbars;
         internal ToolbarFile(ToolbarFileCollection owner, string path) {
             this.owner = owner; Path = path;
-            // The toolbar names of an RUI file: each tool_bar's English text.
-            Toolbars = XDocument.Load(path).Descendants("tool_bar").Select(t => (string)t.Element("text")?.Element("locale_1033")).ToList();
+            // The toolbars of an RUI file, named by each tool_bar's English text; none shown yet.
+            toolbars = XDocument.Load(path).Descendants("tool_bar").Select(t => new ToolbarGroup { Name = (string)t.Element("text")?.Element("locale_1033") }).ToList();
         }
+        public ToolbarGroup GetGroup(string name) { return toolbars.FirstOrDefault(t => t.Name == name); }
         public bool Close(bool prompt) { return owner.Files.Remove(this); }
+    }
+
+    public class ToolbarGroup {
+        public string Name { get; internal set; }
+        public bool Visible { get; set; }
     }
 
     public class ToolbarFileCollection {

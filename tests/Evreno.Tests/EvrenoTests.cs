@@ -69,8 +69,16 @@ public class EvrenoTests {
         Assert.Null(RhinoApp.ToolbarFiles.FindByPath(stale));
         Assert.NotNull(RhinoApp.ToolbarFiles.FindByPath(elsewhere));
         Assert.NotNull(RhinoApp.ToolbarFiles.FindByPath(installed));
+        Assert.True(RhinoApp.ToolbarFiles.FindByPath(installed).GetGroup("EVRENO OUTPUT").Visible);
         Assert.True(plugIn.Settings.GetBool("QuickToolbarIntroducedUX72", false));
         Assert.Contains("EVRENO TOOLS · POWERED BY DALNEVEX ARCHITECTURE", output.ToString());
+
+        // Once the setting is set, the reopened toolbar file's toolbars are not shown again.
+        RhinoApp.ToolbarFiles.FindByPath(installed).Close(false);
+        plugIn = PlugIn.Load(typeof(EvrenoPlugIn).Assembly);
+        plugIn.Settings.SetBool("QuickToolbarIntroducedUX72", true);
+        RhinoApp.RaiseIdle();
+        Assert.False(RhinoApp.ToolbarFiles.FindByPath(installed).GetGroup("EVRENO TOOLS").Visible);
         doc.Close();
     }
 
