@@ -93,6 +93,20 @@ public class CadCommandsTests {
     }
 
     [Fact]
+    public void KillCopyPromptsWhenNothingIsPickedFirst() {
+        var output = Drawing(UnitsValue.Meters, tr => new Entity[] { new Line(new Point3d(0, 0, 0), new Point3d(2, 0, 0)) }, db => {
+            var editor = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
+            var picked = editor.SelectImplied().Value.GetObjectIds();
+            editor.SetImpliedSelection(null);
+            new CadCommands().Copy();
+            editor.Picked = picked;
+            new CadCommands().Copy();
+        }).Item2;
+        Assert.Equal("\nEVRENO: 1 objects copied.", output);
+        Assert.Equal(new[] { 2.0, 0, 0 }, Buffer.Read().objects[0].points[1]);
+    }
+
+    [Fact]
     public void CopyRefusesUndefinedUnitsAndDeepBlocks() {
         File.Delete(Path.Combine(Buffer.Root, "latest.txt"));
         var (_, output) = Drawing(UnitsValue.Undefined, tr => new Entity[] { new Line(new Point3d(0, 0, 0), new Point3d(1, 0, 0)) }, db => new CadCommands().Copy());
