@@ -28,13 +28,17 @@ public class EvrenoTests {
         return root;
     }
 
-    static string Run(params string[] commands) {
+    // What the action writes to the command line.
+    static string Captured(Action action) {
         var output = new StringWriter();
         var console = Console.Out;
         Console.SetOut(output);
-        try { foreach (var command in commands) Assert.True(RhinoApp.RunScript(command, false), command + ": " + output); }
-        finally { Console.SetOut(console); }
+        try { action(); } finally { Console.SetOut(console); }
         return output.ToString();
+    }
+
+    static string Run(params string[] commands) {
+        return Captured(() => { foreach (var command in commands) Assert.True(RhinoApp.RunScript(command, false), command); });
     }
 
     [Fact]
@@ -61,17 +65,14 @@ public class EvrenoTests {
         RhinoApp.RaiseIdle();
         Assert.NotNull(RhinoApp.ToolbarFiles.FindByPath(stale));
 
-        var output = new StringWriter();
-        var console = Console.Out;
-        Console.SetOut(output);
         var doc = RhinoDoc.New();
-        try { RhinoApp.RaiseIdle(); } finally { Console.SetOut(console); }
+        var output = Captured(RhinoApp.RaiseIdle);
         Assert.Null(RhinoApp.ToolbarFiles.FindByPath(stale));
         Assert.NotNull(RhinoApp.ToolbarFiles.FindByPath(elsewhere));
         Assert.NotNull(RhinoApp.ToolbarFiles.FindByPath(installed));
         Assert.True(RhinoApp.ToolbarFiles.FindByPath(installed).GetGroup("EVRENO OUTPUT").Visible);
         Assert.True(plugIn.Settings.GetBool("QuickToolbarIntroducedUX72", false));
-        Assert.Contains("EVRENO TOOLS · POWERED BY DALNEVEX ARCHITECTURE", output.ToString());
+        Assert.Contains("EVRENO TOOLS · POWERED BY DALNEVEX ARCHITECTURE", output);
 
         // Once the setting is set, the reopened toolbar file's toolbars are not shown again.
         RhinoApp.ToolbarFiles.FindByPath(installed).Close(false);
@@ -143,16 +144,14 @@ public class EvrenoTests {
         File.WriteAllText(Path.Combine(root, "TOOLBAR", "DALNEVEX_Details.py"), "print('unlisted')");
         PlugIn.Load(typeof(EvrenoPlugIn).Assembly);
         var doc = RhinoDoc.New();
-        var output = new StringWriter();
-        var console = Console.Out;
-        Console.SetOut(output);
-        try {
+        var output = Captured(() => {
             Assert.False(RhinoApp.RunScript("EvrenoStairs", false));
             Assert.False(RhinoApp.RunScript("EvrenoPrint", false));
-        } finally { Console.SetOut(console); doc.Close(); }
-        Assert.Contains("EVRENO: EVRENO tool is not listed in this release.", output.ToString());
-        Assert.DoesNotContain("unlisted", output.ToString());
-        Assert.Contains("EVRENO file missing: " + Path.Combine(root, "TOOLBAR", "DALNEVEX_Fabrication.py"), output.ToString());
+        });
+        doc.Close();
+        Assert.Contains("EVRENO: EVRENO tool is not listed in this release.", output);
+        Assert.DoesNotContain("unlisted", output);
+        Assert.Contains("EVRENO file missing: " + Path.Combine(root, "TOOLBAR", "DALNEVEX_Fabrication.py"), output);
     }
 
     [Fact]
