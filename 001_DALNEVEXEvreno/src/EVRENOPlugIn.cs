@@ -234,7 +234,7 @@ namespace DALNEVEX.Evreno
         [DataContract]
         public class Location { [DataMember(Name = "root")] public string Root; }
         [DataContract]
-        public class Release { [DataMember(Name = "scripts")] public Dictionary<string, string> Scripts; }
+        public class Release { [DataMember(Name = "scripts")] public Dictionary<string, string> Scripts; [DataMember(Name = "palette_scripts")] public Dictionary<string, string> PaletteScripts; }
         static T ReadJson<T>(string path)
         {
             // The simple dictionary format lets "scripts" be a plain JSON object mapping filename
@@ -290,8 +290,9 @@ namespace DALNEVEX.Evreno
             {
                 var release = ReadJson<Release>(manifest);
                 string expected;
-                // A manifest without "scripts" is treated as listing no tools.
-                if (release.Scripts == null || !release.Scripts.TryGetValue(filename, out expected))
+                // A tool may be listed under "scripts" or "palette_scripts"; a name in both takes the
+                // palette_scripts hash, as the setup's updater does. A manifest with neither lists no tools.
+                if ((release.PaletteScripts == null || !release.PaletteScripts.TryGetValue(filename, out expected)) && (release.Scripts == null || !release.Scripts.TryGetValue(filename, out expected)))
                     throw new IOException("EVRENO tool is not listed in this release.");
                 string actual;
                 // This gives 64 lowercase hex characters. The comparison below ignores case, so an

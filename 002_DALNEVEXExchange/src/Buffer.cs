@@ -46,9 +46,12 @@ public static class Buffer {
   string temp=Path.Combine(Root,Guid.NewGuid().ToString("N")+".tmp");
   File.WriteAllText(temp,name,new UTF8Encoding(false));
   string latest=Path.Combine(Root,"latest.txt");
+  string previous=File.Exists(latest)?File.ReadAllText(latest,Encoding.UTF8).Trim():null;
   // latest.txt is swapped only after the data file is fully written, so a reader never follows the
   // pointer to a half-written file. File.Replace needs an existing target, so the first write
   // moves the temp file instead.
   if(File.Exists(latest))File.Replace(temp,latest,null);else File.Move(temp,latest);
+  // The data file that the old pointer named is then deleted, so earlier copies don't pile up.
+  if(previous!=null&&Path.GetFileName(previous)==previous&&previous.EndsWith(".json",StringComparison.OrdinalIgnoreCase))File.Delete(Path.Combine(Root,previous));
  }
 }

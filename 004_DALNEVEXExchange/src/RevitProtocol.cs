@@ -92,9 +92,12 @@ namespace DALNEVEX.Exchange
             var temp = System.IO.Path.Combine(Root, Guid.NewGuid().ToString("N") + ".tmp");
             System.IO.File.WriteAllText(temp, name, new UTF8Encoding(false));
             var latest = System.IO.Path.Combine(Root, "latest.txt");
+            var previous = System.IO.File.Exists(latest) ? System.IO.File.ReadAllText(latest, Encoding.UTF8).Trim() : null;
             // The payload file is fully written before the pointer changes, and the pointer goes
             // through a temp file, so a reader never finds latest.txt naming a half-written file.
             if (System.IO.File.Exists(latest)) System.IO.File.Replace(temp, latest, null); else System.IO.File.Move(temp, latest);
+            // The data file that the old pointer named is then deleted, so earlier copies don't pile up.
+            if (previous != null && System.IO.Path.GetFileName(previous) == previous && previous.EndsWith(".json", StringComparison.OrdinalIgnoreCase)) System.IO.File.Delete(System.IO.Path.Combine(Root, previous));
         }
     }
 
@@ -230,7 +233,7 @@ namespace DALNEVEX.Exchange
                                 // A random suffix keeps new material names from clashing with
                                 // existing ones.
                                 materialId = Material.Create(ui.Document, "EVRENO " + Guid.NewGuid().ToString("N").Substring(0, 8));
-                                var material = (Material)ui.Document.GetElement(materialId); material.Color = new Autodesk.Revit.DB.Color((byte)(o.color[0] * 255), (byte)(o.color[1] * 255), (byte)(o.color[2] * 255));
+                                var material = (Material)ui.Document.GetElement(materialId); material.Color = new Autodesk.Revit.DB.Color((byte)Math.Round(o.color[0] * 255), (byte)Math.Round(o.color[1] * 255), (byte)Math.Round(o.color[2] * 255));
                                 material.Transparency = (int)Math.Round((1 - o.color[3]) * 100); materials.Add(key, materialId);
                             }
                             using (var builder = new TessellatedShapeBuilder())

@@ -141,6 +141,8 @@ public class EvrenoTests {
         File.WriteAllText(Path.Combine(root, "release.json"), "{\"scripts\":{\"a.py\":\"" + digest + "\",\"b.py\":\"00\"}}");
         Assert.Equal("print('a')", SyncRoot.ReadScript(root, "a.py"));
         Assert.Contains("update is incomplete", Assert.Throws<IOException>(() => SyncRoot.ReadScript(root, "b.py")).Message);
+        File.WriteAllText(Path.Combine(root, "release.json"), "{\"palette_scripts\":{\"a.py\":\"" + digest + "\"}}");
+        Assert.Equal("print('a')", SyncRoot.ReadScript(root, "a.py"));
         File.WriteAllText(Path.Combine(root, "TOOLBAR", "DALNEVEX_Details.py"), "print('unlisted')");
         PlugIn.Load(typeof(EvrenoPlugIn).Assembly);
         var doc = RhinoDoc.New();

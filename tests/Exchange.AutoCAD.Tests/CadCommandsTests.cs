@@ -52,9 +52,10 @@ public class CadCommandsTests {
                 new Circle(new Point3d(0, 0, 0), new Vector3d(0, 0, 1), 500),
                 new Face(new Point3d(0, 0, 0), new Point3d(1000, 0, 0), new Point3d(0, 1000, 0), new Point3d(0, 1000, 0), true, true, true, true),
                 box,
-                Nested(tr, 2) };
+                Nested(tr, 2),
+                new Polyline3d(Poly3dType.SimplePoly, new Point3dCollection(new[] { new Point3d(0, 0, 0), new Point3d(1000, 0, 0), new Point3d(1000, 1000, 0), new Point3d(0, 1000, 0) }), false) };
         }, db => new CadCommands().Copy());
-        Assert.Contains("EVRENO: 5 objects copied.", output);
+        Assert.Contains("EVRENO: 6 objects copied.", output);
         var objects = Buffer.Read().objects;
         Assert.Equal(new[] { new[] { 0.0, 0, 0 }, new[] { 1.0, 0, 0 } }, objects[0].points);
         Assert.Equal(new[] { 1.0, 0, 0, 1 }, objects[0].color);
@@ -68,6 +69,8 @@ public class CadCommandsTests {
         // The inner line, moved by (1,0,0) inside the block, scaled 2, turned 90° and placed at 1000 mm.
         Assert.Equal(new[] { 1.0, 0.002, 0 }, objects[4].points[0].Select(v => Math.Round(v, 9)));
         Assert.Equal(new[] { 1.0, 0.002, 0.002 }, objects[4].points[1].Select(v => Math.Round(v, 9)));
+        // Three straight segments keep their corners, which 64 even steps would cut off.
+        foreach (var corner in new[] { new[] { 1.0, 0, 0 }, new[] { 1.0, 1, 0 } }) Assert.Contains(objects[5].points, p => p.SequenceEqual(corner));
     }
 
     [Fact]
@@ -88,7 +91,7 @@ public class CadCommandsTests {
             Assert.True(curve.Closed);
             Assert.Equal(3, curve.EndParam);
             Assert.Equal(10, curve.GetPointAtParameter(2).Y, 9);
-            Assert.Equal(new[] { 0, 127, 255 }, new int[] { curve.Color.ColorValue.R, curve.Color.ColorValue.G, curve.Color.ColorValue.B });
+            Assert.Equal(new[] { 0, 128, 255 }, new int[] { curve.Color.ColorValue.R, curve.Color.ColorValue.G, curve.Color.ColorValue.B });
         }
     }
 

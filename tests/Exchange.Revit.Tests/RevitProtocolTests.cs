@@ -84,7 +84,7 @@ public class RevitProtocolTests {
         Assert.Equal(new[] { "Slab", "Exchange", "Loop" }, shapes.Select(s => s.Name));
         Assert.All(shapes, s => Assert.Equal(new ElementId(BuiltInCategory.OST_GenericModel), s.Category));
         var material = Assert.Single(doc.Elements.OfType<Material>());
-        Assert.Equal(new[] { 255, 127, 0, 50 }, new[] { material.Color.Red, material.Color.Green, material.Color.Blue, material.Transparency });
+        Assert.Equal(new[] { 255, 128, 0, 50 }, new[] { material.Color.Red, material.Color.Green, material.Color.Blue, material.Transparency });
         var slab = (Mesh)Assert.Single(shapes[0].Geometry);
         Assert.Equal(2, slab.NumTriangles);
         Assert.Equal(10, slab.get_Triangle(1).get_Vertex(2).Y, 9);

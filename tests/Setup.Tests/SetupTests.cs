@@ -105,6 +105,10 @@ public class SetupTests {
         Assert.Equal(3, PackageUpdater.Update(source, installed));
         Assert.Equal("new b", File.ReadAllText(Path.Combine(installed, "TOOLBAR", "b.py")));
         Assert.Equal(0, PackageUpdater.Update(source, installed));
+        // An installed tool reads back also when the release lists it under palette_scripts.
+        var manifest = Path.Combine(installed, "release.json");
+        File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("\"scripts\"", "\"palette_scripts\""));
+        Assert.Equal("new b", SyncRoot.ReadScript(installed, "b.py"));
 
         var modified = Library("1", "a.py=old a");
         File.WriteAllText(Path.Combine(modified, "TOOLBAR", "a.py"), "edited");

@@ -13,7 +13,7 @@ namespace DALNEVEX.Evreno {
         [DataContract]
         public class Location { [DataMember(Name = "root")] public string Root; }
         [DataContract]
-        public class Release { [DataMember(Name = "scripts")] public Dictionary<string, string> Scripts; }
+        public class Release { [DataMember(Name = "scripts")] public Dictionary<string, string> Scripts; [DataMember(Name = "palette_scripts")] public Dictionary<string, string> PaletteScripts; }
         /// <summary>
         /// Simple dictionary format reads the script map as a plain JSON object of name to hash.
         /// </summary>
@@ -54,11 +54,12 @@ namespace DALNEVEX.Evreno {
             var body = File.ReadAllBytes(Path.Combine(root, "TOOLBAR", filename));
             var releaseFile = Path.Combine(root, "release.json");
             // The hash check applies only when release.json exists, and then the script must be
-            // listed in it.
+            // listed in it, under "scripts" or "palette_scripts"; a name in both takes the
+            // palette_scripts hash, as in PackageUpdater.
             if (File.Exists(releaseFile)) {
                 var release = ReadJson<Release>(releaseFile);
                 string expected;
-                if (release.Scripts == null || !release.Scripts.TryGetValue(filename, out expected)) throw new IOException("EVRENO tool is not listed in this release.");
+                if ((release.PaletteScripts == null || !release.PaletteScripts.TryGetValue(filename, out expected)) && (release.Scripts == null || !release.Scripts.TryGetValue(filename, out expected))) throw new IOException("EVRENO tool is not listed in this release.");
                 string actual;
                 using (var hash = SHA256.Create()) actual = BitConverter.ToString(hash.ComputeHash(body)).Replace("-", "").ToLowerInvariant();
                 if (!string.Equals(actual, expected, StringComparison.OrdinalIgnoreCase)) throw new IOException("EVRENO update is incomplete. Finish syncing or reinstall this package, then reopen the tool.");
