@@ -22,7 +22,7 @@ public class CadCommands {
   // Lines need only their two ends. Other curves get 65 points evenly spaced by parameter, which
   // is not always even spacing by length. A curve whose parameter range is a whole number, such
   // as a polyline's one per segment, takes a multiple of that many steps, so each vertex is kept.
-  if(e is Curve curve){var points=new List<double[]>();double span=curve.EndParam-curve.StartParam;int n=e is Line?1:span>=1&&span%1==0?(int)(span*Math.Ceiling(64/span)):64;for(int i=0;i<=n;i++)points.Add(Point(curve.GetPointAtParameter(curve.StartParam+(curve.EndParam-curve.StartParam)*i/n),transform,scale));output.Add(new TransferObject{type="curve",name=e.GetType().Name,color=color,points=points,closed=curve.Closed});return;}
+  if(e is Curve curve){var points=new List<double[]>();double span=curve.EndParam-curve.StartParam;int n=e is Line?1:span>=1&&span%1==0?(int)(span*Math.Ceiling(64/span)):64;for(int i=0;i<=n;i++)points.Add(Point(curve.GetPointAtParameter(curve.StartParam+span*i/n),transform,scale));output.Add(new TransferObject{type="curve",name=e.GetType().Name,color=color,points=points,closed=curve.Closed});return;}
   // All four corners are kept as vertices, but a face whose third and fourth corners coincide is
   // exported as a triangle.
   if(e is Face face){var vertices=Enumerable.Range(0,4).Select(i=>Point(face.GetVertexAt((short)i),transform,scale)).ToList();output.Add(new TransferObject{type="mesh",name="AutoCAD face",color=color,vertices=vertices,faces=new List<int[]>{face.GetVertexAt(2).IsEqualTo(face.GetVertexAt(3))?new[]{0,1,2}:new[]{0,1,2,3}}});return;}
