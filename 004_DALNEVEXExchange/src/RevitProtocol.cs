@@ -47,14 +47,14 @@ namespace DALNEVEX.Exchange
         {
             if (data == null || data.version != 1 || data.units != "m" || data.objects == null || data.objects.Count == 0 || data.objects.Count > 10000)
                 throw new System.IO.InvalidDataException("Invalid or empty EVRENO Exchange buffer.");
-            long p = 0;
+            long total = 0;
             foreach (var o in data.objects)
             {
                 if (o.type != "mesh" && o.type != "curve") throw new System.IO.InvalidDataException("Unsupported object.");
                 var pts = o.type == "mesh" ? o.vertices : o.points;
                 if (pts == null) throw new System.IO.InvalidDataException("Missing coordinates.");
                 // The vertex cap counts across all objects, not per object.
-                p += pts.Count; if (p > 2000000) throw new System.IO.InvalidDataException("Buffer exceeds 2,000,000 vertices.");
+                total += pts.Count; if (total > 2000000) throw new System.IO.InvalidDataException("Buffer exceeds 2,000,000 vertices.");
                 foreach (var v in pts) if (v == null || v.Length != 3 || v.Any(n => double.IsNaN(n) || double.IsInfinity(n) || Math.Abs(n) > 1e12)) throw new System.IO.InvalidDataException("Invalid coordinates.");
                 if (o.type == "mesh")
                 {
