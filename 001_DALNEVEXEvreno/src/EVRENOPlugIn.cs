@@ -63,8 +63,7 @@ namespace DALNEVEX.Evreno
             // indexing through it.
             for (int i = 0; i < RhinoApp.ToolbarFiles.Count; i++)
             {
-                Rhino.UI.ToolbarFile file = RhinoApp.ToolbarFiles[i];
-                string path = file.Path;
+                string path = RhinoApp.ToolbarFiles[i].Path;
                 if (string.IsNullOrEmpty(path)) continue;
                 string name = Path.GetFileName(path);
                 if (!name.Equals("EVRENO.rui", StringComparison.OrdinalIgnoreCase) && !name.StartsWith("EVRENO-UX", StringComparison.OrdinalIgnoreCase)) continue;
