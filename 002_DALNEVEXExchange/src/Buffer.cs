@@ -28,10 +28,11 @@ public static class Buffer {
    if(o.color.Length!=4||o.color.Any(v=>double.IsNaN(v)||v<0||v>1))throw new InvalidDataException("Invalid color.");
   }
  }
+ // A data file name must be bare and end in .json, so the pointer cannot lead outside Root.
+ static bool IsDataName(string name)=>Path.GetFileName(name)==name&&name.EndsWith(".json",StringComparison.OrdinalIgnoreCase);
  public static Payload Read(){
   var name=File.ReadAllText(Path.Combine(Root,"latest.txt"),Encoding.UTF8).Trim();
-  // The pointer must be a bare .json file name, so it cannot lead outside Root.
-  if(Path.GetFileName(name)!=name||!name.EndsWith(".json",StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Invalid buffer path.");
+  if(!IsDataName(name))throw new InvalidDataException("Invalid buffer path.");
   string file=Path.Combine(Root,name);
   if(new FileInfo(file).Length>268435456)throw new InvalidDataException("Buffer exceeds 256 MB.");
   var data=JsonSerializer.Deserialize<Payload>(File.ReadAllText(file,Encoding.UTF8));
@@ -52,6 +53,6 @@ public static class Buffer {
   // moves the temp file instead.
   if(File.Exists(latest))File.Replace(temp,latest,null);else File.Move(temp,latest);
   // The data file that the old pointer named is then deleted, so earlier copies don't pile up.
-  if(previous!=null&&Path.GetFileName(previous)==previous&&previous.EndsWith(".json",StringComparison.OrdinalIgnoreCase))File.Delete(Path.Combine(Root,previous));
+  if(previous!=null&&IsDataName(previous))File.Delete(Path.Combine(Root,previous));
  }
 }

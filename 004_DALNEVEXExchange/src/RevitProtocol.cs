@@ -69,12 +69,12 @@ namespace DALNEVEX.Exchange
                 if (o.color.Length != 4 || o.color.Any(v => double.IsNaN(v) || v < 0 || v > 1)) throw new System.IO.InvalidDataException("Invalid color.");
             }
         }
+        // A data file name must be bare and end in .json, so latest.txt cannot point outside Root.
+        static bool IsDataName(string name) => System.IO.Path.GetFileName(name) == name && name.EndsWith(".json", StringComparison.OrdinalIgnoreCase);
         public static Payload Read()
         {
             var name = System.IO.File.ReadAllText(System.IO.Path.Combine(Root, "latest.txt"), Encoding.UTF8).Trim();
-            // latest.txt must hold a bare file name ending in .json, so it cannot point outside
-            // Root.
-            if (System.IO.Path.GetFileName(name) != name || !name.EndsWith(".json", StringComparison.OrdinalIgnoreCase)) throw new System.IO.InvalidDataException("Invalid buffer path.");
+            if (!IsDataName(name)) throw new System.IO.InvalidDataException("Invalid buffer path.");
             var path = System.IO.Path.Combine(Root, name);
             // Size is checked before the whole file is read into memory.
             if (new System.IO.FileInfo(path).Length > 256L * 1024 * 1024) throw new System.IO.InvalidDataException("Buffer exceeds 256 MB.");
@@ -97,7 +97,7 @@ namespace DALNEVEX.Exchange
             // through a temp file, so a reader never finds latest.txt naming a half-written file.
             if (System.IO.File.Exists(latest)) System.IO.File.Replace(temp, latest, null); else System.IO.File.Move(temp, latest);
             // The data file that the old pointer named is then deleted, so earlier copies don't pile up.
-            if (previous != null && System.IO.Path.GetFileName(previous) == previous && previous.EndsWith(".json", StringComparison.OrdinalIgnoreCase)) System.IO.File.Delete(System.IO.Path.Combine(Root, previous));
+            if (previous != null && IsDataName(previous)) System.IO.File.Delete(System.IO.Path.Combine(Root, previous));
         }
     }
 
